@@ -8,11 +8,206 @@ using NLog;
 using Matrox.Components;
 using Trinet.Core.IO.Ntfs;
 using Matrox;
+using Utilities.Device;
 
 namespace Matrox
 {
     public partial class MatroxSv2Firmware
     {
+        public static string CommandLine = string.Empty;
+        public static int DefaultHardwareRevision = -1;
+        public static bool OnlyCheckFirmwareVersion = false;
+        public static bool IgnoreLock = false;
+        public static bool TakeOverLock = false;
+        public static bool LogFileSerialNumber = false;
+        public static bool Rebrand = false;
+
+        private static readonly Logger Log = LogManager.GetCurrentClassLogger();
+        private static readonly Version Version = typeof(MatroxSv2Firmware).Assembly.GetName().Version;
+        private const string DefaultVersion = "0.0.0.0";
+        private const string InfoFolder = "/etc/device/";
+        private const string PERCENTCOMPLETEFILE = "/firmware/percent";
+        private const string ConnmanStaticScript = "/usr/local/bin/connmanstatic.sh";
+
+        private readonly ReaderWriterLockSlim registerAccessLocker = new ReaderWriterLockSlim();
+        private readonly ReaderWriterLockSlim mountLocker = new ReaderWriterLockSlim();
+        private readonly ReaderWriterLockSlim UpdaterMountsLocker = new ReaderWriterLockSlim();
+        private readonly ReaderWriterLockSlim componentVersionCacheFileLocker = new ReaderWriterLockSlim();
+        private readonly ReaderWriterLockSlim logLocker = new ReaderWriterLockSlim();
+        private readonly List<string> UpdaterMounts = new List<string>();
+        private readonly ShellCommandDelegate commandDelegate;
+        private readonly UpdateDelegate updateDelegate;
+        private readonly DeviceLocker deviceLocker = new DeviceLocker();
+
+        private UpdateParameters updateParameters = UpdateParameters.Default;
+        private int percentage = 0;
+        private int totalComponentCount = 0;
+        private bool filesCopiedLocally = false;
+        private string lockAddress = string.Empty;
+        private UpdateRegisterState state;
+        private bool sv2DisplayProgress = true;
+        private bool updatingSv2Components = false;
+
+        public bool ResetConfiguration { get; set; }
+
+        /// <summary>
+        /// The folder of the update package, with its trailing separator.
+        /// </summary>
+        public string SourceFolder { get; private set; }
+
+        public ProductInformation ProductInformation { get; set; }
+
+        public DevicePersistentInfo DevicePersistentInfo { get; private set; }
+
+        public MatroxSv2Firmware(ShellCommandDelegate commandDelegate, UpdateDelegate updateDelegate, string sourceFolder)
+        {
+            this.commandDelegate = commandDelegate;
+            this.updateDelegate = updateDelegate;
+            SourceFolder = sourceFolder;
+            DevicePersistentInfo = new DevicePersistentInfo(this);
+        }
+
+        /// <summary>
+        /// Selects the components of the package that target the board and are out of date (all of
+        /// them with UpdateAllSelectedComponents), with the components they require; the package's
+        /// FirmwareComponentList becomes that selection. With nothing selected on the maintenance
+        /// file system, the board must restart into the standard one.
+        /// </summary>
+        public UpdateReturnState CanUpdate(MatroxSv2FirmwareComponents.UpdatePackageContents package, UpdateParameters parameters)
+        {
+            updateParameters = parameters;
+            ResetConfiguration = (parameters & UpdateParameters.ResetConfigurationSettings) == UpdateParameters.ResetConfigurationSettings;
+            if ((parameters & UpdateParameters.ConfigRestore) == UpdateParameters.ConfigRestore)
+            {
+                RunCommand("tar -xzf " + InfoFolder + "infoB.gg -C /tmp");
+            }
+
+            string rootMountDevice = GetRootMountDevice();
+            List<MatroxSv2FirmwareComponents.FirmwareComponent> selectedComponents = new List<MatroxSv2FirmwareComponents.FirmwareComponent>();
+            foreach (MatroxSv2FirmwareComponents.FirmwareComponent component in package.FirmwareComponentList)
+            {
+                if (!MatroxSv2FirmwareComponents.IsComponentTargetedMatch(component, ProductInformation)
+                    || (component.ComponentImportance == MatroxSv2FirmwareComponents.Importance.Production && (parameters & UpdateParameters.ProductionUpdate) != UpdateParameters.ProductionUpdate))
+                {
+                    continue;
+                }
+
+                string installedVersion;
+                GetComponentVersion(component, package.DevicePath, rootMountDevice, out installedVersion, false);
+                if ((parameters & UpdateParameters.UpdateAllSelectedComponents) == UpdateParameters.UpdateAllSelectedComponents || !VersionEqualOrNewer(installedVersion, component.VersionList[0]))
+                {
+                    selectedComponents.Add(component);
+                }
+
+                string newVersion = component.VersionList[0];
+                ValidateVersionString(ref installedVersion, component);
+                ValidateVersionString(ref newVersion, component);
+                ProgressReport(-1, GetResource("ComponentVersions").Replace("%name%", component.FriendlyName).Replace("%installed%", installedVersion).Replace("%version%", newVersion));
+            }
+
+            foreach (MatroxSv2FirmwareComponents.FirmwareComponent component in selectedComponents.ToArray())
+            {
+                IncludeRequiredComponents(component, ref selectedComponents, package.FirmwareComponentList, package.DevicePath, rootMountDevice);
+            }
+
+            package.FirmwareComponentList = selectedComponents;
+            totalComponentCount = selectedComponents.Count;
+            return (totalComponentCount == 0 && rootMountDevice.EndsWith("3")) ? UpdateReturnState.RequiresRestartToContinue : UpdateReturnState.Success;
+        }
+
+        /// <summary>
+        /// Writes the selected components in order. A component on the running root stops the run:
+        /// the board restarts into the other file system and the updater goes on from there.
+        /// </summary>
+        public UpdateReturnState PerformUpdate(MatroxSv2FirmwareComponents.UpdatePackageContents package, UpdateParameters parameters)
+        {
+            updateParameters = parameters;
+            string rootMountDevice = GetRootMountDevice();
+            List<MatroxSv2FirmwareComponents.FirmwareComponent> components = package.FirmwareComponentList;
+            while (components.Count > 0)
+            {
+                MatroxSv2FirmwareComponents.FirmwareComponent component = components[0];
+                string partition = package.DevicePath + component.PartitionIdentifier;
+                if (partition == rootMountDevice)
+                {
+                    SetNextBoot(rootMountDevice.EndsWith("1"), true, package);
+                    DevicePersistentInfo.CommitChangesToFile(package.DevicePath);
+                    SendRestartCommand();
+                    return UpdateReturnState.RequiresRestartToContinue;
+                }
+
+                string sourceFile = SourceFolder + component.UpdateFileName;
+                if (component.UpdateFileName.EndsWith(".zip") && !new ZipComponentFileValidator().ValidateComponent(component, sourceFile, updateDelegate))
+                {
+                    return AbortUpdate();
+                }
+
+                ProgressReport(0, "Updating \"" + component.FriendlyName + "\" ...");
+                DateTime startTime = DateTime.Now;
+                List<string> response;
+                RunCommand("dd if=" + sourceFile + " of=" + partition + " bs=" + GetBlockSize((int)new FileInfo(sourceFile).Length) + " ; echo $?", out response);
+                if (response[response.Count - 1] != "0")
+                {
+                    ProgressReport(-1, GetResource("ComponentUpdateFailed").Replace("%name%", component.FriendlyName));
+                    return AbortUpdate();
+                }
+
+                UpdateComponentVersionCacheFile(component, component.VersionList[0]);
+                ProgressReport(100 / totalComponentCount, "Updating \"" + component.FriendlyName + "\" took " + (int)(DateTime.Now - startTime).TotalSeconds + " seconds to complete");
+                components.RemoveAt(0);
+            }
+
+            if ((parameters & UpdateParameters.ForceParFileUpdate) == UpdateParameters.ForceParFileUpdate)
+            {
+                ParfileBackup("parfile.bak");
+                File.WriteAllText("/tmp/parfile", "PcbNumber=" + ProductInformation.PcbNumber + "\nSubsysID=" + ProductInformation.SubsysID + "\nSerialNumber=" + ProductInformation.SerialNumber + "\nProductIdentifier=" + ProductInformation.ProductIdentifier + "\n");
+                RunCommand("/tmp/tools/MtxParFile -i /tmp/parfile");
+            }
+            if ((parameters & UpdateParameters.SetBrand) == UpdateParameters.SetBrand || Rebrand)
+            {
+                DevicePersistentInfo.SetValue("Manufacturer", package.Manufacturer);
+            }
+            if ((parameters & UpdateParameters.ConfigRestore) == UpdateParameters.ConfigRestore)
+            {
+                RunCommand("cp -a /tmp/rw/. /rw/");
+            }
+            DevicePersistentInfo.CommitChangesToFile(package.DevicePath);
+            SetUpdateRegister(UpdateRegisterState.UpdateComplete, 100);
+
+            if (ResetConfiguration)
+            {
+                SetNextBoot(false, false, package);
+                SendRestartCommand();
+                return UpdateReturnState.RequiresRestartToContinue;
+            }
+            return UpdateReturnState.Success;
+        }
+
+        /// <summary>
+        /// The version recorded for the component, or an empty string when none is.
+        /// </summary>
+        public void GetComponentVersion(MatroxSv2FirmwareComponents.FirmwareComponent component, string devicePath, string rootMountDevice, out string version, bool skipLock)
+        {
+            if (!skipLock)
+            {
+                componentVersionCacheFileLocker.EnterReadLock();
+            }
+
+            version = DevicePersistentInfo.GetComponentVersion(component.Name);
+
+            if (!skipLock)
+            {
+                componentVersionCacheFileLocker.ExitReadLock();
+            }
+        }
+
+        private UpdateReturnState AbortUpdate()
+        {
+            SetUpdateRegister(UpdateRegisterState.UpdateFailed, percentage);
+            SetLedFlashState(LedColor.Red, LedBlink.Solid);
+            return UpdateReturnState.AbortedComponentUpdateFailed;
+        }
+
         #region Interface
 
         public bool CanCreateTempFolders()

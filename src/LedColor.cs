@@ -1,0 +1,10 @@
+namespace Matrox
+{
+    /// <summary>
+    /// LED colors, as numbered by setled.sh -c.
+    /// </summary>
+    public enum LedColor
+    {
+        Red = 2
+    }
+}
