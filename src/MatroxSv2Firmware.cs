@@ -82,6 +82,9 @@ namespace Matrox
                 RunCommand("tar -xzf " + InfoFolder + "infoB.gg -C /tmp");
             }
 
+            // A resumed update (ct marker) takes only what is still out of date, so that an update
+            // of all components ends once each of them was written.
+            bool updateAll = (parameters & UpdateParameters.UpdateAllSelectedComponents) == UpdateParameters.UpdateAllSelectedComponents && !File.Exists("/rw/firmware/ct");
             string rootMountDevice = GetRootMountDevice();
             List<MatroxSv2FirmwareComponents.FirmwareComponent> selectedComponents = new List<MatroxSv2FirmwareComponents.FirmwareComponent>();
             foreach (MatroxSv2FirmwareComponents.FirmwareComponent component in package.FirmwareComponentList)
@@ -94,7 +97,7 @@ namespace Matrox
 
                 string installedVersion;
                 GetComponentVersion(component, package.DevicePath, rootMountDevice, out installedVersion, false);
-                if ((parameters & UpdateParameters.UpdateAllSelectedComponents) == UpdateParameters.UpdateAllSelectedComponents || !VersionEqualOrNewer(installedVersion, component.VersionList[0]))
+                if (updateAll || !VersionEqualOrNewer(installedVersion, component.VersionList[0]))
                 {
                     selectedComponents.Add(component);
                 }
@@ -264,7 +267,7 @@ namespace Matrox
 
         public virtual void SetNextBoot(bool maintenance, bool restartUpdater, MatroxSv2FirmwareComponents.UpdatePackageContents fileContents)
         {
-            string mountFolder = MountPartition(fileContents.DevicePath + (fileContents.DevicePath.StartsWith("/deviceLocker/sd") ? "2" : "p2"), true, 3);
+            string mountFolder = MountPartition(fileContents.DevicePath + (fileContents.DevicePath.StartsWith("/dev/sd") ? "2" : "p2"), true, 3);
             bool cameFromWebInterface = true;
             if ((updateParameters & UpdateParameters.CloudUpdate) == UpdateParameters.CloudUpdate)
             {
@@ -1034,7 +1037,6 @@ namespace Matrox
 
                 SetUpdateRegister(UpdateRegisterState.Updating, setRegisterPercent ? percentage : 0);
             }
-            message = "[" + DateTime.Now.ToString("yyyy-MM-dd H:mm:ss") + "] " + message;
 
             if (message.StartsWith("Updating") && message.Contains("seconds to complete"))
             {
@@ -1098,6 +1100,7 @@ namespace Matrox
             }
             #endregion
 
+            message = "[" + DateTime.Now.ToString("yyyy-MM-dd H:mm:ss") + "] " + message;
             int progress = percentToAdd >= 0 ? percentage : percentToAdd;
 
             updateDelegate.Invoke(progress, message);
