@@ -38,6 +38,24 @@ namespace LocalUpdater.Tests
         }
 
         /// <summary>
+        /// Runs on a copy of stubs/sv2/package whose Contents.xml is edited, with one more file.
+        /// </summary>
+        public void EditPackage(Func<string, string> editContents, string fileName = null, string fileText = null)
+        {
+            Package = Path.Combine(State, "package");
+            Directory.CreateDirectory(Package);
+            foreach (string file in Directory.GetFiles(PackageFolder))
+            {
+                File.Copy(file, Path.Combine(Package, Path.GetFileName(file)));
+            }
+            File.WriteAllText(Path.Combine(Package, "Contents.xml"), editContents(File.ReadAllText(Path.Combine(PackageFolder, "Contents.xml"))));
+            if (fileName != null)
+            {
+                File.WriteAllText(Path.Combine(Package, fileName), fileText);
+            }
+        }
+
+        /// <summary>
         /// A file of the board's state folder, such as "events", "leds" or "rw/firmware/lock";
         /// empty when it does not exist.
         /// </summary>
