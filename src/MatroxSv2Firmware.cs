@@ -77,6 +77,8 @@ namespace Matrox
         {
             updateParameters = parameters;
             ResetConfiguration = (parameters & UpdateParameters.ResetConfigurationSettings) == UpdateParameters.ResetConfigurationSettings;
+            // The saved configuration is unpacked into /tmp: Program finds /tmp/tmp/versionNo and
+            // keeps that backup, and PerformUpdate copies /tmp/rw back to /rw.
             if ((parameters & UpdateParameters.ConfigRestore) == UpdateParameters.ConfigRestore)
             {
                 RunCommand("tar -xzf " + InfoFolder + "infoB.gg -C /tmp");
