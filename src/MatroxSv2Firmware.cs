@@ -117,7 +117,17 @@ namespace Matrox
 
             package.FirmwareComponentList = selectedComponents;
             totalComponentCount = selectedComponents.Count;
-            return (totalComponentCount == 0 && rootMountDevice.EndsWith("3")) ? UpdateReturnState.RequiresRestartToContinue : UpdateReturnState.Success;
+            // A resumed update goes on with the count and percent that SetNextBoot saved in ct and cc.
+            int savedValue;
+            if (File.Exists("/rw/firmware/ct") && int.TryParse(File.ReadAllText("/rw/firmware/ct"), out savedValue))
+            {
+                totalComponentCount = savedValue;
+            }
+            if (File.Exists("/rw/firmware/ct") && File.Exists("/rw/firmware/cc") && int.TryParse(File.ReadAllText("/rw/firmware/cc"), out savedValue))
+            {
+                percentage = savedValue;
+            }
+            return (selectedComponents.Count == 0 && rootMountDevice.EndsWith("3")) ? UpdateReturnState.RequiresRestartToContinue : UpdateReturnState.Success;
         }
 
         /// <summary>

@@ -58,6 +58,7 @@ namespace LocalUpdater.Tests
 
                 Assert.Equal(0, board.Run());
                 Assert.Equal(StandardImage, File.ReadAllBytes(Path.Combine(board.State, "mmcblk0p1")));
+                Assert.Contains("Updating \"Standard file system\" ... (50%)", board.Output);
                 Assert.Contains("Update complete", board.Output);
                 Assert.Contains("Standard file system,", board.Read("rw/firmware/updatetime.csv"));
                 Assert.Contains("===== UPDATING =====", board.Read("lcd"));
