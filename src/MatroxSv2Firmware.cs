@@ -88,6 +88,33 @@ namespace Matrox
             // of all components ends once each of them was written.
             bool updateAll = (parameters & UpdateParameters.UpdateAllSelectedComponents) == UpdateParameters.UpdateAllSelectedComponents && !File.Exists("/rw/firmware/ct");
             string rootMountDevice = GetRootMountDevice();
+
+            // The installed versions are read by one thread a partition, under the cache file's read lock.
+            List<ItemLock> getVersionsItemLists = new List<ItemLock>();
+            for (int i = 0; i < package.FirmwareComponentList.Count; i++)
+            {
+                MatroxSv2FirmwareComponents.FirmwareComponent component = package.FirmwareComponentList[i];
+                ItemLock getVersionsItemList = getVersionsItemLists.Find(itemLock => itemLock.Name == component.PartitionIdentifier);
+                if (getVersionsItemList == null)
+                {
+                    getVersionsItemList = new ItemLock(component.PartitionIdentifier);
+                    getVersionsItemLists.Add(getVersionsItemList);
+                }
+                getVersionsItemList.FirmwareComponentList.Add(component);
+                getVersionsItemList.IndexList.Add(i);
+            }
+            string[] currentVersions = new string[package.FirmwareComponentList.Count];
+            List<Thread> getVersionsThreads = new List<Thread>();
+            componentVersionCacheFileLocker.EnterReadLock();
+            foreach (ItemLock getVersionsItemList in getVersionsItemLists)
+            {
+                Thread getVersionsThread = new Thread(() => GetComponentsVersionThread(getVersionsItemList, package.DevicePath, rootMountDevice, ref currentVersions));
+                getVersionsThread.Start();
+                getVersionsThreads.Add(getVersionsThread);
+            }
+            getVersionsThreads.ForEach(getVersionsThread => getVersionsThread.Join());
+            componentVersionCacheFileLocker.ExitReadLock();
+
             List<MatroxSv2FirmwareComponents.FirmwareComponent> selectedComponents = new List<MatroxSv2FirmwareComponents.FirmwareComponent>();
             foreach (MatroxSv2FirmwareComponents.FirmwareComponent component in package.FirmwareComponentList)
             {
@@ -97,8 +124,7 @@ namespace Matrox
                     continue;
                 }
 
-                string installedVersion;
-                GetComponentVersion(component, package.DevicePath, rootMountDevice, out installedVersion, false);
+                string installedVersion = currentVersions[package.FirmwareComponentList.IndexOf(component)];
                 if (updateAll || !VersionEqualOrNewer(installedVersion, component.VersionList[0]))
                 {
                     selectedComponents.Add(component);
