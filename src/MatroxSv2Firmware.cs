@@ -86,7 +86,8 @@ namespace Matrox
 
             // A resumed update (ct marker) takes only what is still out of date, so that an update
             // of all components ends once each of them was written.
-            bool updateAll = (parameters & UpdateParameters.UpdateAllSelectedComponents) == UpdateParameters.UpdateAllSelectedComponents && !File.Exists("/rw/firmware/ct");
+            bool resumedUpdate = File.Exists("/rw/firmware/ct");
+            bool updateAll = (parameters & UpdateParameters.UpdateAllSelectedComponents) == UpdateParameters.UpdateAllSelectedComponents && !resumedUpdate;
             string rootMountDevice = GetRootMountDevice();
 
             // The installed versions are read by one thread a partition, under the cache file's read lock.
@@ -145,11 +146,11 @@ namespace Matrox
             totalComponentCount = selectedComponents.Count;
             // A resumed update goes on with the count and percent that SetNextBoot saved in ct and cc.
             int savedValue;
-            if (File.Exists("/rw/firmware/ct") && int.TryParse(File.ReadAllText("/rw/firmware/ct"), out savedValue))
+            if (resumedUpdate && int.TryParse(File.ReadAllText("/rw/firmware/ct"), out savedValue))
             {
                 totalComponentCount = savedValue;
             }
-            if (File.Exists("/rw/firmware/ct") && File.Exists("/rw/firmware/cc") && int.TryParse(File.ReadAllText("/rw/firmware/cc"), out savedValue))
+            if (resumedUpdate && File.Exists("/rw/firmware/cc") && int.TryParse(File.ReadAllText("/rw/firmware/cc"), out savedValue))
             {
                 percentage = savedValue;
             }
