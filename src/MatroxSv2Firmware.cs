@@ -546,8 +546,20 @@ namespace Matrox
                 }
             }
 
+            int attempts = 0;
             while (responseLineCountBeforeRerunningCommand == 0)
             {
+                // A shell that keeps failing is given up after five tries, a second apart.
+                if (attempts > 0)
+                {
+                    if (attempts == 5)
+                    {
+                        returnState = UpdateReturnState.AbortedComponentUpdateFailed;
+                        break;
+                    }
+                    Thread.Sleep(1000);
+                }
+                attempts++;
                 int result = -1;
                 try
                 {

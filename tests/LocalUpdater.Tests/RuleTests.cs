@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Threading.Tasks;
 using Matrox;
 using Utilities.Device;
 using Xunit;
@@ -141,6 +144,40 @@ namespace LocalUpdater.Tests
                 Assert.Equal("0x00000464\n", board.Read("reg/0x1EFC"));
                 Assert.Equal(string.Empty, board.Read("rw/firmware/ct") + board.Read("rw/firmware/cl") + board.Read("rw/firmware/cr") + board.Read("mmcblk0p1"));
             }
+        }
+    }
+
+    /// <summary>
+    /// A shell command whose shell fails is tried again, but not forever.
+    /// </summary>
+    public class ShellCommandTests
+    {
+        [Fact]
+        public void FailingShellIsRetriedThenGivenUp()
+        {
+            int calls = 0;
+            List<string> response = null;
+            MatroxSv2Firmware firmware = new MatroxSv2Firmware((IList<string> commands, out List<string> lines) =>
+            {
+                lines = new List<string>();
+                if (++calls == 1)
+                {
+                    throw new IOException();
+                }
+                if (calls == 3)
+                {
+                    lines.Add("0");
+                }
+                return 0;
+            }, (percent, message) => { }, "/tmp/");
+            Assert.Equal(UpdateReturnState.Success, firmware.RunCommand("true", out response));
+            Assert.Equal(new[] { "0" }, response);
+
+            calls = 10;
+            Task<UpdateReturnState> failing = Task.Run(() => firmware.RunCommand("true"));
+            Assert.True(failing.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(UpdateReturnState.AbortedComponentUpdateFailed, failing.Result);
+            Assert.Equal(15, calls);
         }
     }
 }
