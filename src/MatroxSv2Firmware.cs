@@ -1039,7 +1039,7 @@ namespace Matrox
             if (!string.IsNullOrWhiteSpace(version)
                 && firmwareComponent.VersionList.Count > 0
                 && version.Length <= firmwareComponent.VersionList[0].Length + 5
-                && !(new Regex(@"[^a-zA-Z0-9/+.$ ]$").IsMatch(version)))
+                && !(new Regex(@"[^a-zA-Z0-9/+.$ ]").IsMatch(version)))
             {
                 returnValue = true;
             }
