@@ -890,6 +890,8 @@ namespace Matrox
                     process.StandardInput.WriteLine("echo '" + progressReportMessage.Replace("'", "'\\''") + "' > /dev/ttyS0");
                     process.StandardInput.WriteLine("sync"); //sync required to make sure I get the order of the error message on the console
                     process.StandardInput.WriteLine("exit");
+                    process.WaitForExit();
+                    process.Dispose();
 
                     // Runs from /rw/firmware/current skip the persistent logs. Runs from
                     // /rw/firmware/new write /rw/logs but do not copy the log onto itself.
