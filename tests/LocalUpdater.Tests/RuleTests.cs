@@ -153,7 +153,7 @@ namespace LocalUpdater.Tests
     public class ShellCommandTests
     {
         [Fact]
-        public void FailingShellIsRetriedThenGivenUp()
+        public async Task FailingShellIsRetriedThenGivenUp()
         {
             int calls = 0;
             List<string> response = null;
@@ -175,8 +175,8 @@ namespace LocalUpdater.Tests
 
             calls = 10;
             Task<UpdateReturnState> failing = Task.Run(() => firmware.RunCommand("true"));
-            Assert.True(failing.Wait(TimeSpan.FromSeconds(30)));
-            Assert.Equal(UpdateReturnState.AbortedComponentUpdateFailed, failing.Result);
+            Assert.Same(failing, await Task.WhenAny(failing, Task.Delay(TimeSpan.FromSeconds(30))));
+            Assert.Equal(UpdateReturnState.AbortedComponentUpdateFailed, await failing);
             Assert.Equal(15, calls);
         }
     }
