@@ -90,7 +90,8 @@ namespace Matrox
             bool updateAll = (parameters & UpdateParameters.UpdateAllSelectedComponents) == UpdateParameters.UpdateAllSelectedComponents && !resumedUpdate;
             string rootMountDevice = GetRootMountDevice();
 
-            // The installed versions are read by one thread a partition, under the cache file's read lock.
+            // The installed versions are read by one thread a partition, under the cache file's read lock;
+            // IncludeRequiredComponents reads the required components' versions under it too (skipLock).
             List<ItemLock> getVersionsItemLists = new List<ItemLock>();
             for (int i = 0; i < package.FirmwareComponentList.Count; i++)
             {
@@ -114,7 +115,6 @@ namespace Matrox
                 getVersionsThreads.Add(getVersionsThread);
             }
             getVersionsThreads.ForEach(getVersionsThread => getVersionsThread.Join());
-            componentVersionCacheFileLocker.ExitReadLock();
 
             List<MatroxSv2FirmwareComponents.FirmwareComponent> selectedComponents = new List<MatroxSv2FirmwareComponents.FirmwareComponent>();
             foreach (MatroxSv2FirmwareComponents.FirmwareComponent component in package.FirmwareComponentList)
@@ -141,6 +141,7 @@ namespace Matrox
             {
                 IncludeRequiredComponents(component, ref selectedComponents, package.FirmwareComponentList, package.DevicePath, rootMountDevice);
             }
+            componentVersionCacheFileLocker.ExitReadLock();
 
             package.FirmwareComponentList = selectedComponents;
             totalComponentCount = selectedComponents.Count;
