@@ -188,7 +188,7 @@ namespace Matrox
                 ProgressReport(0, "Updating \"" + component.FriendlyName + "\" ...");
                 DateTime startTime = DateTime.Now;
                 List<string> response;
-                RunCommand("dd if=" + sourceFile + " of=" + partition + " bs=" + GetBlockSize((int)new FileInfo(sourceFile).Length) + " ; echo $?", out response);
+                RunCommand("dd if=" + QuoteShellArgument(sourceFile) + " of=" + QuoteShellArgument(partition) + " bs=" + GetBlockSize((int)new FileInfo(sourceFile).Length) + " ; echo $?", out response);
                 if (response[response.Count - 1] != "0")
                 {
                     ProgressReport(-1, GetResource("ComponentUpdateFailed").Replace("%name%", component.FriendlyName));
