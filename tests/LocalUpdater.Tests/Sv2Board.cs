@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading.Tasks;
 
 namespace LocalUpdater.Tests
 {
@@ -30,8 +31,8 @@ namespace LocalUpdater.Tests
             startInfo.EnvironmentVariables["SV2_PACKAGE"] = Package;
             using (Process process = Process.Start(startInfo))
             {
-                string errors = process.StandardError.ReadToEndAsync().Result;
-                Output = process.StandardOutput.ReadToEnd() + errors;
+                Task<string> errors = process.StandardError.ReadToEndAsync();
+                Output = process.StandardOutput.ReadToEnd() + errors.Result;
                 process.WaitForExit();
                 return process.ExitCode;
             }
