@@ -821,13 +821,13 @@ namespace Matrox
                 parfileExecutable = "/usr/local/bin/MtxParFile -o ";
             }
 
-            string currentFileSystem;
-            PrepareFileSystemsForInfoFileWrite(out currentFileSystem);
+            string otherFileSystem;
+            PrepareFileSystemsForInfoFileWrite(out otherFileSystem);
 
             RunCommand(parfileExecutable + InfoFolder + file, out response);
-            if (!string.IsNullOrWhiteSpace(currentFileSystem))
+            if (!string.IsNullOrWhiteSpace(otherFileSystem))
             {
-                RunCommand("cp " + InfoFolder + file + " " + currentFileSystem + InfoFolder + file);
+                RunCommand("cp " + InfoFolder + file + " " + otherFileSystem + InfoFolder + file);
             }
         }
 
@@ -873,14 +873,14 @@ namespace Matrox
 
             if (!string.IsNullOrWhiteSpace(allfiles))
             {
-                string currentFileSystem;
-                PrepareFileSystemsForInfoFileWrite(out currentFileSystem);
+                string otherFileSystem;
+                PrepareFileSystemsForInfoFileWrite(out otherFileSystem);
 
                 RunCommand("tar -czvf " + InfoFolder + backupFile + " " + allfiles, out response);
 
-                if (!string.IsNullOrWhiteSpace(currentFileSystem))
+                if (!string.IsNullOrWhiteSpace(otherFileSystem))
                 {
-                    RunCommand("cp " + InfoFolder + backupFile + " " + currentFileSystem + InfoFolder + backupFile);
+                    RunCommand("cp " + InfoFolder + backupFile + " " + otherFileSystem + InfoFolder + backupFile);
                 }
 
                 ProgressReport(-1, "Backup done ! Version of Backup is " + Version, true);
