@@ -717,10 +717,10 @@ namespace Matrox
                                     RunCommand("ps -ef | grep '[V]alidator.exe -server' ; echo $?", out rtn);
                                     if (rtn[rtn.Count - 1] == "0")
                                     {
-                                        string[] settingsLine = rtn[0].Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
-                                        if (settingsLine.Length > 1)
+                                        string[] processLineParts = rtn[0].Split(new string[] { " " }, StringSplitOptions.RemoveEmptyEntries);
+                                        if (processLineParts.Length > 1)
                                         {
-                                            RunCommand("kill " + settingsLine[1]);
+                                            RunCommand("kill " + processLineParts[1]);
                                         }
                                     }
 
