@@ -325,7 +325,7 @@ namespace Matrox
 
                 if (myDevice.Lock())
                 {
-                    bool lockFileCleanupPerformed = false; //performed to handle unit reboot without unit being powered off.
+                    bool logFileCleanupPerformed = false; //performed to handle unit reboot without unit being powered off.
 
                     myDevice.CopyTools();
 
@@ -419,7 +419,7 @@ namespace Matrox
                     {
                         // A fresh start with no ct marker drops the previous local log, and also
                         // triggers the primary version reset done before the update.
-                        lockFileCleanupPerformed = true;
+                        logFileCleanupPerformed = true;
                         if (File.Exists(FirmwareUpdaterLogFile))
                         {
                             File.Delete(FirmwareUpdaterLogFile);
@@ -606,7 +606,7 @@ namespace Matrox
                                 updateParameters |= UpdateParameters.UpdateAllSelectedComponents;
                                 // Setting the first Primary component's version to "unknown"
                                 // forces it to be rewritten after a reboot without a power cycle.
-                                if (lockFileCleanupPerformed)
+                                if (logFileCleanupPerformed)
                                 {
                                     //Affected by unit rebooting, but not having power cycled.
                                     //A trick to clear the version number on the system partition is used to performa an update,
