@@ -306,15 +306,15 @@ namespace Matrox
 		{
 			Log.Debug("Entering MatroxSv2Firmware.ValidateVersion with version: " + version);
 
-			bool isValide = false;
+			bool isValid = false;
 			// An empty version is replaced by DefaultVersion. A null version throws on Length.
 			if (version.Length > 0)
 			{
 				string[] versionList = version.Split('.');
 				// Exactly four dot-separated integers are accepted. Dashes are not converted here,
 				// so "1-0-0-31" becomes DefaultVersion.
-				isValide = (versionList.Length == 4);
-				if(isValide)
+				isValid = (versionList.Length == 4);
+				if(isValid)
 				{
 					for (int i = 0; i < 4; i++)
 					{
@@ -325,13 +325,13 @@ namespace Matrox
 						catch (Exception exception)
 						{
 							Log.Error("Exception occurred in MatroxSv2Firmware.ValidateVersion", exception);
-							isValide = false;
+							isValid = false;
 							break;
 						}
 					}
 				}
 			}
-			if (!isValide)
+			if (!isValid)
 			{
 				version = DefaultVersion;
 			}
