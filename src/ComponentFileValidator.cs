@@ -19,12 +19,11 @@ namespace Matrox
 
         public bool ExtractZipToTempFolder(Matrox.MatroxSv2FirmwareComponents.FirmwareComponent firmwareComponent, string tempFolderName, string zipFile, out string error)
         {
-            string tempFolder = tempFolderName;
             error = string.Empty;
             try
             {
                 // Fails if an entry already exists in the target, so a fresh folder is expected.
-                System.IO.Compression.ZipFile.ExtractToDirectory(zipFile, tempFolder);
+                System.IO.Compression.ZipFile.ExtractToDirectory(zipFile, tempFolderName);
                 return true;
             }
             catch (Exception ex)

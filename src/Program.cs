@@ -22,8 +22,7 @@ namespace Matrox
         /// the old value.
         /// </summary>
         private static volatile bool threadRunning = false;
-	    private static readonly System.Reflection.Assembly Reference = typeof(Program).Assembly;
-        private static System.Version Version = Reference.GetName().Version;
+        private static System.Version Version = typeof(Program).Assembly.GetName().Version;
         private const string LocalLockFile = "/tmp/FirmwareUpdaterSingleInstance";
 
         private static System.Resources.ResourceManager resources;
